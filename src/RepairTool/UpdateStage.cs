@@ -1,0 +1,10 @@
+namespace Storm.RepairTool
+{
+    public enum UpdateStage
+    {
+        RestartAsAdminMessage,
+        Repairing,
+        ErrorOutcome,
+        SuccessOutcome
+    }
+}
