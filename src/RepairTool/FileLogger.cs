@@ -126,7 +126,7 @@ namespace Storm.RepairTool
             _newLine = false;
             if (result)
             {
-                WriteDirect($"{DateTimeOffset.Now:HH:mm:s.fff}");
+                WriteDirect($"{DateTimeOffset.Now:HH:mm:ss.fff}");
             }
             return result;
         }

@@ -98,7 +98,14 @@ namespace Storm.RepairTool
                     {
                         StartInfo = processInfo
                     };
-                    process.Start();
+                    try
+                    {
+                        process.Start();
+                    }
+                    catch(Win32Exception ex)
+                    {
+                        Trace.TraceError(ex.ToString());
+                    }
                 }
                 else
                 {
