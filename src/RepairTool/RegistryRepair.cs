@@ -73,25 +73,25 @@ namespace Storm.RepairTool
         private static int RepairMscoreePath(RegistryHive hive, bool is64BitOs)
         {
             int keysRepaired = 0;
-            string mscoreefullPath32 = Path.Combine(Environment.SystemDirectory, "mscoree.dll");
+            string nativeMscoreeFullPath = Path.Combine(Environment.SystemDirectory, "mscoree.dll");
 
             foreach (var guid in __comClassGuids)
             {
                 Trace.TraceInformation($"Repairing path for {guid}");
                 Trace.Indent();
 
-                string mscoreefullPath64 = is64BitOs
+                string mscoreeFullPath32 = is64BitOs
                     ? Path.Combine(Path.GetDirectoryName(Environment.SystemDirectory), "SysWOW64", "mscoree.dll")
-                    : mscoreefullPath32;
+                    : nativeMscoreeFullPath;
 
                 if (SetValue(hive, RegistryView.Registry32,
-                    $@"Software\Classes\CLSID\{{{guid}}}\InprocServer32", "", mscoreefullPath64,
+                    $@"Software\Classes\CLSID\{{{guid}}}\InprocServer32", "", mscoreeFullPath32,
                     RegistryValueKind.String))
                 {
                     keysRepaired++;
                 }
                 if (is64BitOs && SetValue(hive, RegistryView.Registry64,
-                    $@"Software\Classes\CLSID\{{{guid}}}\InprocServer32", "", mscoreefullPath32,
+                    $@"Software\Classes\CLSID\{{{guid}}}\InprocServer32", "", nativeMscoreeFullPath,
                     RegistryValueKind.String))
                 {
                     keysRepaired++;
